@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using JalviRel.Net.T2;
+using JalviRel.SDK.Pub;
 
 namespace JalviRel.Module.Pub.Sys
 {
@@ -18,14 +19,45 @@ namespace JalviRel.Module.Pub.Sys
 		/// </summary>		
 		private Dictionary<int, Dictionary<char, string>> branchAcctDict;
 
-		/// <summary>
-		/// Nothing in this class fills the dictionary, so on its own GetAccount always yields an
-		/// empty string.
-		/// </summary>
 		public BranchAccount()
 		{
 			IsUpdated = false;
 			branchAcctDict = new Dictionary<int, Dictionary<char, string>>();
+		}
+
+		/// <summary>
+		/// Reloads the whole table under a lock on this instance, as Branch.UpdateData does.
+		/// </summary>
+		public void UpdateData(string flowId, IT2Context t2Context)
+		{
+			lock (this)
+			{
+				IsUpdated = false;
+				branchAcctDict.Clear();
+				SqlQueryFunc func = new SqlQueryFunc();
+				func.Owner = flowId;
+				func.TimeOut = 60000;
+				func.Request.Sql = "select * from branchaccount";
+				func.Request.SubSystemId = 1;
+				func.Execute(t2Context, null);
+				if (func.ReturnCode == 0 && func.RecvUnpacker != null)
+				{
+					IUnPacker recv = func.RecvUnpacker;
+					while (!recv.IsEOF)
+					{
+						int branchNo = recv.GetInt("branch_no");
+						Dictionary<char, string> dictTmp = null;
+						if (!branchAcctDict.TryGetValue(branchNo, out dictTmp))
+						{
+							dictTmp = new Dictionary<char, string>();
+							branchAcctDict.Add(branchNo, dictTmp);
+						}
+						dictTmp[recv.GetChar("branch_acct_type")] = recv.GetStr("fund_account");
+						recv.Next();
+					}
+				}
+				IsUpdated = true;
+			}
 		}
 
 		/// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using JalviRel.Net.T2;
+using JalviRel.SDK.Pub;
 
 namespace JalviRel.Module.Pub.Sys
 {
@@ -15,8 +17,7 @@ namespace JalviRel.Module.Pub.Sys
 		public bool IsUpdated { get; private set; }
 
 		/// <summary>
-		/// Nothing in this class fills the dictionary, so on its own GetCompany returns null for
-		/// every number.
+		/// Keyed by company number; filled only by UpdateData.
 		/// </summary>
 		private Dictionary<Int32, CompanyItem> companyDict;
 
@@ -24,6 +25,47 @@ namespace JalviRel.Module.Pub.Sys
 		{
 			IsUpdated = false;
 			companyDict = new Dictionary<int, CompanyItem>();
+		}
+
+		/// <summary>
+		/// Reloads the whole table under a lock on this instance, as Branch.UpdateData does.
+		/// </summary>
+		public void UpdateData(string flowId, IT2Context t2Context)
+		{
+			lock (this)
+			{
+				IsUpdated = false;
+				companyDict.Clear();
+				SqlQueryFunc func = new SqlQueryFunc();
+				func.Owner = flowId;
+				func.TimeOut = 60000;
+				func.Request.Sql = "select * from company";
+				func.Request.SubSystemId = 1;
+				func.Execute(t2Context, null);
+				if (func.ReturnCode == 0 && func.RecvUnpacker != null)
+				{
+					IUnPacker recv = func.RecvUnpacker;
+					while (!recv.IsEOF)
+					{
+						CompanyItem item = new CompanyItem();
+						///属性名即字段名
+						foreach (PropertyInfo prop in typeof(CompanyItem).GetProperties())
+						{
+							if (prop.PropertyType == typeof(Int32))
+							{
+								prop.SetValue(item, recv.GetInt(prop.Name));
+							}
+							else
+							{
+								prop.SetValue(item, recv.GetStr(prop.Name));
+							}
+						}
+						companyDict.Add(item.company_no, item);
+						recv.Next();
+					}
+				}
+				IsUpdated = true;
+			}
 		}
 
 		/// <summary>

@@ -90,15 +90,15 @@ namespace JalviRel.Module.Pub.Sys
 					var firstRule = sortedValueList[0];
 					var lastRule = sortedValueList[sortedValueList.Count - 1];
 					// Below the smallest threshold, one thread is used. With "100000=2;1000000=4"
-					// the ranges become [0,100000)→1, [100000,1000000)→2 and [1000000,MaxValue)→4.
+					// the ranges become [0,100000)→1, [100000,1000000)→2 and [1000000,long.MaxValue)→4.
 					readRuleList.Add(new ReadRule(0, firstRule.Key, 1));
 					for (int i = 0; i < sortedValueList.Count - 1; i++)
 					{
 						readRuleList.Add(new ReadRule(sortedValueList[i].Key, sortedValueList[i + 1].Key, sortedValueList[i].Value));
 					}
-					// The upper bound is Int32.MaxValue, so larger row counts match no rule and
-					// fall to the 1 returned at the end.
-					readRuleList.Add(new ReadRule(lastRule.Key, Int32.MaxValue, lastRule.Value));
+					// The upper bound is the long's range, so every larger row count gets the top
+					// rule.
+					readRuleList.Add(new ReadRule(lastRule.Key, long.MaxValue, lastRule.Value));
 				}
 			}
 			// Defaults used when the setting is absent or every entry is invalid.
@@ -106,7 +106,7 @@ namespace JalviRel.Module.Pub.Sys
 			{
 				readRuleList.Add(new ReadRule(0, 50000, 1));
 				readRuleList.Add(new ReadRule(50000, 2000000, 2));
-				readRuleList.Add(new ReadRule(2000000, Int32.MaxValue, 4));
+				readRuleList.Add(new ReadRule(2000000, long.MaxValue, 4));
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace JalviRel.Module.Pub.Sys
 					return rule.ThreadNum;
 				}
 			}
-			// A negative row count, or one at or above Int32.MaxValue, gets a single thread.
+			// A negative row count, or long.MaxValue itself, gets a single thread.
 			return 1;
 		}
 	}

@@ -369,13 +369,13 @@ namespace JalviRel.Module.Pub.Sys
             ISettBusinDeployInfo businInfo = null;
             switch(configInfo.FlowKind)
             {
-                case '1': businInfo = flow.SettNodeService.GetSettBusinDeploy(SettBusinSystem.Settl  ); break;
-                case '2': businInfo = flow.SettNodeService.GetSettBusinDeploy(SettBusinSystem.Strike ); break;
-                case '3': businInfo = flow.SettNodeService.GetSettBusinDeploy(SettBusinSystem.CLEANUP); break;
-                case '4': businInfo = flow.SettNodeService.GetSettBusinDeploy(SettBusinSystem.VerCheck); break;
-                case '5': businInfo = flow.SettNodeService.GetSettBusinDeploy(SettBusinSystem.VerApply); break;
-                case '6': businInfo = flow.SettNodeService.GetSettBusinDeploy(SettBusinSystem.OptSettle); break;
-                case '7': businInfo = flow.SettNodeService.GetSettBusinDeploy(SettBusinSystem.OverMarket); break;
+                case '1': businInfo = flow.SettNodeService.GetSettBusinDeploy(JalviRel.Node.SettBusinSystem.Settl  ); break;
+                case '2': businInfo = flow.SettNodeService.GetSettBusinDeploy(JalviRel.Node.SettBusinSystem.Strike ); break;
+                case '3': businInfo = flow.SettNodeService.GetSettBusinDeploy(JalviRel.Node.SettBusinSystem.CLEANUP); break;
+                case '4': businInfo = flow.SettNodeService.GetSettBusinDeploy(JalviRel.Node.SettBusinSystem.VerCheck); break;
+                case '5': businInfo = flow.SettNodeService.GetSettBusinDeploy(JalviRel.Node.SettBusinSystem.VerApply); break;
+                case '6': businInfo = flow.SettNodeService.GetSettBusinDeploy(JalviRel.Node.SettBusinSystem.OptSettle); break;
+                case '7': businInfo = flow.SettNodeService.GetSettBusinDeploy(JalviRel.Node.SettBusinSystem.OverMarket); break;
             }
             // A single space is the default version when the flow kind matches none of the cases,
             // or no deployment is found.

@@ -241,9 +241,9 @@ namespace JalviRel.Module.Pub.Sys
             }
 
             // 执行处理
-            foreach (var stg in this.actDic.Keys)
+            foreach (var stg in this.actDic.Keys.OrderBy(key => key))
             {
-                // Stages run in the order the dictionary yields its keys.
+                // Stages run in ascending stage order.
                 var funcActList = this.actDic[stg];
 
                 if (funcActList != null)
@@ -358,7 +358,7 @@ namespace JalviRel.Module.Pub.Sys
                 {
                     // With no registered actions, progress reads 1 only after the flow has
                     // finished, and 0 before that.
-                    if (this.Status == FlowStatus.Finish && this._threadInfo.TotalCount == 0)
+                    if (this.Status == FlowStatus.Finished && this._threadInfo.TotalCount == 0)
                     {
                         return 1.0f;
                     }

@@ -46,13 +46,15 @@ namespace JalviRel.Module.Pub.Sys
         }
 
         /// <summary>
-        /// Reads the table list from the subflow's JSON parameter; the account collections start
-        /// empty and are filled only by stages 1 and 2.
+        /// Reads the table list from the subflow's JSON parameter and the account controller from
+        /// the flow's custom data; the account collections start empty and are filled only by
+        /// stages 1 and 2.
         /// </summary>
         public SubFlow_UFTDataToDB(IFlowContext context, ISubFlowInfo subFlowInfo)
             :base(context, subFlowInfo)
         {
             this.Param = context.JsonContext.Deserialize<SubFlowParam>(subFlowInfo.Param);
+            this.settAcctController = new SettAcctController(this.FlowContext.ConfigInfo.CustomData, new char[0]);
             this.fundAcctList = new ConcurrentBag<string>();
             this.fundAcctPieceList = new List<string>();
             this.settNodeGroupId = this.FlowContext.ConfigInfo.SettNodeGroupId;
@@ -73,6 +75,10 @@ namespace JalviRel.Module.Pub.Sys
         {
             try
             {
+                if (this.settAcctController != null)
+                {
+                    this.settAcctController.Dispose();
+                }
                 this.settAcctController = null;
                 this.fundAcctList = null;
                 this.fundAcctPieceList = null;
@@ -116,11 +122,16 @@ namespace JalviRel.Module.Pub.Sys
                    {
                        return;
                    }
+                   if (!this.settAcctController.FetchClientId(this.FlowContext))
+                   {
+                       this.RaiseError();
+                       return;
+                   }
                    // One query per client-id piece; each piece is pasted into the IN list as it
                    // stands, so it must already be a valid comma-separated SQL list.
                    foreach (var clientIdPiece in this.settAcctController.ClientIdPieceCollection)
                    {
-                       var func = new SqlQueryFunc();
+                       var func = new SDK.Pub.SqlQueryFunc();
                        func.TimeOut = 180000;
                        func.Request.SubSystemId = 2;
                        func.Request.Sql = "select fund_account from fundaccount where client_id in (" + clientIdPiece + ")";

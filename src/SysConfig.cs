@@ -227,7 +227,7 @@ namespace JalviRel.Module.Pub.Sys
                 // subsystem 1.
                 if (_mainBranchNo <= 0)
                 {
-                    SqlQueryFunc qFuc = new SqlQueryFunc();
+                    SDK.Pub.SqlQueryFunc qFuc = new SDK.Pub.SqlQueryFunc();
                     qFuc.Owner = flowId;
                     qFuc.TimeOut = 60000;
                     qFuc.Request.Sql = "select * from sysarg";

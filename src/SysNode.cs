@@ -366,10 +366,13 @@ namespace JalviRel.Module.Pub.Sys
                             }
 
                             List<NodeDBInfo> dbInfoCollection = null;
-                            // A node absent from the cache is left with empty DB names and does
-                            // not force a refresh; only a subsystem missing within a cached node
-                            // does.
-                            if (nodeInfoList.TryGetValue(nodeItem.NodeId, out dbInfoCollection))
+                            // A node absent from the cache, or a subsystem missing within a
+                            // cached node, forces a refresh.
+                            if (!nodeInfoList.TryGetValue(nodeItem.NodeId, out dbInfoCollection))
+                            {
+                                forceUpdateDBInfo = true;
+                            }
+                            else
                             {
                                 foreach (SysdeployItem subSysItem in nodeItem.SysDeployList)
                                 {
