@@ -19,7 +19,7 @@ namespace JalviRel.Net.T2
         /// <summary>
         /// The answer of a subsystem that has no database at the node.
         /// </summary>
-        public const int NoDatabase = 120165;
+        private const int NoDatabase = 120165;
 
         private static readonly Dictionary<int, string> Users = new Dictionary<int, string>
         {

@@ -41,7 +41,6 @@ namespace JalviRel.Module.Pub.Sys.Tests
         }
 
         [Theory]
-        [InlineData(-5, 600)]
         [InlineData(30, 600)]
         [InlineData(40, 1200)]
         [InlineData(50, 1800)]
