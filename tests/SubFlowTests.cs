@@ -36,11 +36,17 @@ namespace JalviRel.Module.Pub.Sys.Tests
                 AddFuncAction(stage, action);
             }
 
-            public void Call(int stage, string sql, int returnCode = 0)
+            public static SDK.Pub.SqlQueryFunc NewQuery(string sql)
             {
                 var func = new SDK.Pub.SqlQueryFunc();
                 func.Request.Sql = sql;
                 func.Request.SubSystemId = 1;
+                return func;
+            }
+
+            public void Call(int stage, string sql, int returnCode = 0)
+            {
+                SDK.Pub.SqlQueryFunc func = NewQuery(sql);
                 if (returnCode != 0)
                 {
                     func.FuncReply = (s, e) =>
@@ -54,9 +60,7 @@ namespace JalviRel.Module.Pub.Sys.Tests
 
             public void CallCounted(int stage, string sql)
             {
-                var func = new SDK.Pub.SqlQueryFunc();
-                func.Request.Sql = sql;
-                func.Request.SubSystemId = 1;
+                SDK.Pub.SqlQueryFunc func = NewQuery(sql);
                 func.FuncReply = (s, e) =>
                 {
                     lock (this)
@@ -70,9 +74,7 @@ namespace JalviRel.Module.Pub.Sys.Tests
 
             public void Query(int stage, string sql, DealQueryDataDelegate_2n callback)
             {
-                var func = new SDK.Pub.SqlQueryFunc();
-                func.Request.Sql = sql;
-                func.Request.SubSystemId = 1;
+                SDK.Pub.SqlQueryFunc func = NewQuery(sql);
                 AddQueryDataFunc_MultiReply(stage, func, callback);
             }
         }
@@ -122,10 +124,7 @@ namespace JalviRel.Module.Pub.Sys.Tests
                         var followUps = new List<T2FuncBase>();
                         for (IUnPacker rows = func.RecvUnpacker; !rows.IsEOF; rows.Next())
                         {
-                            var followUp = new SDK.Pub.SqlQueryFunc();
-                            followUp.Request.Sql = "insert into log values (2, 'after " + rows.GetStr("item") + "')";
-                            followUp.Request.SubSystemId = 1;
-                            followUps.Add(followUp);
+                            followUps.Add(FuncFlow.NewQuery("insert into log values (2, 'after " + rows.GetStr("item") + "')"));
                         }
                         return followUps;
                     });
