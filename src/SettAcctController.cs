@@ -275,6 +275,7 @@ namespace JalviRel.Module.Pub.Sys
             }
 
             // 2. 切片
+            this._clientPieceList.Clear();
             StringBuilder builder = new StringBuilder();
             int count = 0;
             foreach (string clientId in this._clientIdList.Keys)

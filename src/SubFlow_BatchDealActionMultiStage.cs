@@ -47,6 +47,18 @@ namespace JalviRel.Module.Pub.Sys
             this.ParallelFuncActionInSameStage = false;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            try
+            {
+                ClearInternalData();
+            }
+            finally
+            {
+                base.Dispose(disposing);
+            }
+        }
+
         #region 辅助方法
         /// <summary>
         /// 清理内部数据

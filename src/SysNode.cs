@@ -402,6 +402,10 @@ namespace JalviRel.Module.Pub.Sys
                                 item.Value.DBName = itemInFile.DBName;
                                 item.Value.DBUserName = itemInFile.DBUserName;
                             }
+                            else
+                            {
+                                forceUpdateDBInfo = true;
+                            }
                         }
                     }
 

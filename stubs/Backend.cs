@@ -21,6 +21,11 @@ namespace JalviRel.Net.T2
         /// </summary>
         private const int NoDatabase = 120165;
 
+        /// <summary>
+        /// The node that no call addresses, whose files are the back-end folder's own.
+        /// </summary>
+        private const int OwnFolder = 0;
+
         private static readonly Dictionary<int, string> Users = new Dictionary<int, string>
         {
             { 1, "hs_user" }, { 2, "hs_asset" }, { 3, "hs_secu" }, { 4, "hs_ofund" }, { 5, "hs_bond" },
@@ -114,16 +119,16 @@ namespace JalviRel.Net.T2
                         KeepFlowParam(node, load.Request);
                         break;
                     case SettArg_清算保留账号加载_Func load:
-                        KeepAccounts("P", node, load.Request);
+                        KeepAccounts("P", load.Request);
                         break;
                     case SettArg_清算排除账号加载_Func load:
-                        KeepAccounts("I", node, load.Request);
+                        KeepAccounts("I", load.Request);
                         break;
                     case SettUft_系统管理_清算保留账号查询_Func query:
-                        func.RecvUnpacker = KeptAccounts("P", node, query.Request);
+                        func.RecvUnpacker = KeptAccounts("P", query.Request);
                         break;
                     case SettUft_系统管理_清算排除账号查询_Func query:
-                        func.RecvUnpacker = KeptAccounts("I", node, query.Request);
+                        func.RecvUnpacker = KeptAccounts("I", query.Request);
                         break;
                     case SettArg_UFTDataWriteToDBClearFunc clear:
                         ClearTable(node, clear.Request);
@@ -145,21 +150,30 @@ namespace JalviRel.Net.T2
                 func.ReturnCode = ex.SqliteErrorCode;
                 func.ErrorInfo = ex.Message;
             }
+            catch (Exception ex)
+            {
+                func.ReturnCode = -1;
+                func.ErrorInfo = ex.Message;
+            }
         }
 
+        /// <summary>
+        /// Keeps the flow's parameters for the node in the back-end folder's own hs_settarg, as
+        /// the kept accounts are, whatever node the call is addressed to.
+        /// </summary>
         private void KeepFlowParam(int node, FlowParamLoadRequest request)
         {
-            using (SqliteConnection conn = Open("uft", node))
+            using (SqliteConnection conn = Open("hs_settarg", OwnFolder))
             {
-                Run(conn, "create table if not exists uft.flowparam (node_id, init_date, batch_no, flow_id, flow_kind, param_data, primary key (node_id, init_date, batch_no, flow_id, flow_kind))");
-                Run(conn, "insert or replace into uft.flowparam values (@p0, @p1, @p2, @p3, @p4, @p5)", node, request.InitDate, request.BatchNo, request.FlowId, request.FlowKind, request.ParamData);
+                Run(conn, "create table if not exists hs_settarg.flowparam (node_id, init_date, batch_no, flow_id, flow_kind, param_data, primary key (node_id, init_date, batch_no, flow_id, flow_kind))");
+                Run(conn, "insert or replace into hs_settarg.flowparam values (@p0, @p1, @p2, @p3, @p4, @p5)", node, request.InitDate, request.BatchNo, request.FlowId, request.FlowKind, request.ParamData);
             }
         }
 
         /// <summary>
         /// Keeps for the flow the accounts of the request's type that the listed clients hold.
         /// </summary>
-        private void KeepAccounts(string kind, int node, SettAcctLoadRequest request)
+        private void KeepAccounts(string kind, SettAcctLoadRequest request)
         {
             string[] source;
             if (!KeptAccountSources.TryGetValue(request.AcctType, out source))
@@ -168,7 +182,7 @@ namespace JalviRel.Net.T2
             }
             List<object> values = FlowValues(kind, request);
             string clients = InList(values, QuotedValues(request.Sql));
-            using (SqliteConnection conn = Open("hs_settarg", node))
+            using (SqliteConnection conn = Open("hs_settarg", OwnFolder))
             {
                 Run(conn, KeptAccountTable);
                 Run(conn, "delete from hs_settarg.settkeepacct where " + KeptAccountFlow + " and client_id in (" + clients + ")", values.ToArray());
@@ -176,9 +190,9 @@ namespace JalviRel.Net.T2
             }
         }
 
-        private UnPacker KeptAccounts(string kind, int node, SettAcctQueryRequest request)
+        private UnPacker KeptAccounts(string kind, SettAcctQueryRequest request)
         {
-            using (SqliteConnection conn = Open("hs_settarg", node))
+            using (SqliteConnection conn = Open("hs_settarg", OwnFolder))
             {
                 Run(conn, KeptAccountTable);
                 return Read(conn, "select * from hs_settarg.settkeepacct where " + KeptAccountFlow, FlowValues(kind, request).ToArray());

@@ -13,9 +13,7 @@ namespace JalviRel.Module.Pub.Sys.Tests
                 ("hs_prod", "create table prodaccount (client_id, prod_account, prodta_no); insert into prodaccount values ('C001', 'P001', 'T1'), ('X999', 'P999', 'T1');"),
                 ("hs_opt", "create table optholder (client_id, exchange_type, stock_account); insert into optholder values ('C002', '1', 'O002'), ('X999', '1', 'O999');"),
                 ("hs_settarg", "create table settarg (init_date);"),
-                ("uft", "create table settdict (code);"),
-                ("3/hs_secu", "create table stockholder (client_id, exchange_type, stock_account);"),
-                ("3/uft", "create table settdict (code);"));
+                ("3/hs_secu", "create table stockholder (client_id, exchange_type, stock_account);"));
         }
 
         [Fact]
@@ -28,14 +26,16 @@ namespace JalviRel.Module.Pub.Sys.Tests
                     {""Table"": ""select client_id from hs_asset.bankaccount where bank_no = '02'""}]}");
                 var controller = new SettAcctController(flow.ConfigInfo.CustomData, new[] { AcctType.SECU_ACCT, AcctType.BANK_ACCT, AcctType.PROD_ACCT, AcctType.OPT_SECUACCT });
 
+                // LoadAcctToDB fetches again; the pieces are built afresh, not appended.
+                Assert.True(controller.FetchClientId(flow));
                 Assert.True(controller.LoadAcctToDB(flow));
 
                 Assert.True(controller.UsePreserveAcctMode);
                 // 95 clients of the fund_account script and D001 of the table script, in pieces of 90.
                 Assert.Equal(96, controller.ClientIdCollection.Count);
                 Assert.Equal(2, controller.ClientIdPieceCollection.Count);
-                Assert.Equal(new[] { "{\"OnlyIncludeTable\":\"1\"}" }, backend.Query(3, "select param_data from uft.flowparam where node_id = 2"));
-                Assert.Equal(new[] { "{\"OnlyIncludeTable\":\"1\"}" }, backend.Query(3, "select param_data from uft.flowparam where node_id = 3", 3));
+                Assert.Equal(new[] { "{\"OnlyIncludeTable\":\"1\"}" }, backend.Query(3, "select param_data from hs_settarg.flowparam where node_id = 2"));
+                Assert.Equal(new[] { "{\"OnlyIncludeTable\":\"1\"}" }, backend.Query(3, "select param_data from hs_settarg.flowparam where node_id = 3"));
 
                 Assert.True(controller.PrepareStockAcct(flow));
                 Assert.True(controller.PrepareBankAcct(flow));

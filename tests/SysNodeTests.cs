@@ -71,8 +71,10 @@ namespace JalviRel.Module.Pub.Sys.Tests
             }
         }
 
-        [Fact]
-        public void UpdateData_NodeMissingFromTheCacheFileForcesRefresh()
+        [Theory]
+        [InlineData("<item node_id=\"3\">.*?</item>")]
+        [InlineData("<missing_item node_id=\"3\"[^>]*>")]
+        public void UpdateData_NodeOrFundChannelMissingFromTheCacheFileForcesRefresh(string entry)
         {
             using (TestBackend backend = CreateBackend())
             {
@@ -80,11 +82,13 @@ namespace JalviRel.Module.Pub.Sys.Tests
                 var sysNode = new SysNode();
                 sysNode.UpdateData(flow.ConfigInfo, backend.T2, null);
                 string file = Path.Combine(backend.ConfigFolder, "tradenode_dbinfo.xml");
-                File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "<item node_id=\"3\">.*?</item>", "", RegexOptions.Singleline));
+                string written = File.ReadAllText(file);
+                File.WriteAllText(file, Regex.Replace(written, entry, "", RegexOptions.Singleline));
 
                 sysNode.UpdateData(flow.ConfigInfo, backend.T2, null);
 
-                Assert.Contains("<item node_id=\"3\">", File.ReadAllText(file));
+                Assert.Equal(written, File.ReadAllText(file));
+                Assert.Equal(new[] { 2, 3 }, Ids(sysNode.GetTradeNodeCollection(8)));
             }
         }
 
