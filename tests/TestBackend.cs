@@ -56,14 +56,13 @@ insert into bankaccount values ('C001', '01', 'B001', '90000001'), ('C002', '01'
         public List<ILogObject> Logs { get; } = new List<ILogObject>();
 
         /// <summary>
-        /// Runs sql for a subsystem at a node and gives the first column of each row.
+        /// Runs sql for a subsystem and gives the first column of each row.
         /// </summary>
-        public List<string> Query(int subSysId, string sql, int nodeId = 0)
+        public List<string> Query(int subSysId, string sql)
         {
             var func = new SDK.Pub.SqlQueryFunc();
             func.Request.Sql = sql;
             func.Request.SubSystemId = subSysId;
-            func.Request.SystemId = nodeId;
             func.Execute(T2);
             Assert.True(func.ReturnCode == 0, func.ErrorInfo);
             var values = new List<string>();
