@@ -27,15 +27,15 @@ namespace JalviRel.Module.Pub.Sys
 		}
 
 		/// <summary>
-		/// Reloads the whole table under a lock on this instance. The dictionary is cleared first,
-		/// so a failed query leaves it empty while IsUpdated still ends up true.
+		/// Reloads the whole table under a lock on this instance into a new dictionary, which
+		/// replaces the old one only when the query succeeded; IsUpdated is true only then.
 		/// </summary>
 		public void UpdateData(string flowId, IT2Context t2Context)
 		{
 			lock (this)
 			{
 				IsUpdated = false;
-				branchList.Clear();
+				Dictionary<int, BranchItem> list = new Dictionary<int, BranchItem>();
 				///根据SqlQueryFunc表名查询
 				SqlQueryFunc func = new SqlQueryFunc();
 				func.Owner                  = flowId;
@@ -44,8 +44,7 @@ namespace JalviRel.Module.Pub.Sys
 				func.Request.Sql = "select * from allbranch";
 				func.Request.SubSystemId = 1;
 				func.Execute(t2Context, null);
-				// A non-zero return code or a missing result set skips filling and leaves the
-				// table empty.
+				// A non-zero return code or a missing result set keeps the earlier table.
 				if (func.ReturnCode == 0 && func.RecvUnpacker != null)
 				{
 					IUnPacker recv = func.RecvUnpacker;
@@ -63,17 +62,18 @@ namespace JalviRel.Module.Pub.Sys
 						item.CmccId = recv.GetStr("cmcc_id");
 						item.ExchId = recv.GetStr("exch_id");
 						///更新数据
-						branchList.Add(item.BranchNo, item);
+						list.Add(item.BranchNo, item);
 						recv.Next();
 					}
+					branchList = list;
+					IsUpdated = true;
 				}
-				IsUpdated = true;
 			}
 		}
 
 		/// <summary>
-		/// The read is not taken under the lock, so a call made during UpdateData can miss entries
-		/// that are still being reloaded.
+		/// The read is not taken under the lock; UpdateData never changes a dictionary that has
+		/// been handed out here, so a call made during it sees the earlier table.
 		/// </summary>
 		public BranchItem GetBranch(int branchNo)
 		{

@@ -33,7 +33,7 @@ namespace JalviRel.Module.Pub.Sys
 			lock (this)
 			{
 				IsUpdated = false;
-				branchAcctDict.Clear();
+				Dictionary<int, Dictionary<char, string>> dict = new Dictionary<int, Dictionary<char, string>>();
 				SqlQueryFunc func = new SqlQueryFunc();
 				func.Owner = flowId;
 				func.TimeOut = 60000;
@@ -47,16 +47,17 @@ namespace JalviRel.Module.Pub.Sys
 					{
 						int branchNo = recv.GetInt("branch_no");
 						Dictionary<char, string> dictTmp = null;
-						if (!branchAcctDict.TryGetValue(branchNo, out dictTmp))
+						if (!dict.TryGetValue(branchNo, out dictTmp))
 						{
 							dictTmp = new Dictionary<char, string>();
-							branchAcctDict.Add(branchNo, dictTmp);
+							dict.Add(branchNo, dictTmp);
 						}
 						dictTmp[recv.GetChar("branch_acct_type")] = recv.GetStr("fund_account");
 						recv.Next();
 					}
+					branchAcctDict = dict;
+					IsUpdated = true;
 				}
-				IsUpdated = true;
 			}
 		}
 

@@ -35,7 +35,7 @@ namespace JalviRel.Module.Pub.Sys
 			lock (this)
 			{
 				IsUpdated = false;
-				companyDict.Clear();
+				Dictionary<Int32, CompanyItem> dict = new Dictionary<Int32, CompanyItem>();
 				SqlQueryFunc func = new SqlQueryFunc();
 				func.Owner = flowId;
 				func.TimeOut = 60000;
@@ -60,11 +60,12 @@ namespace JalviRel.Module.Pub.Sys
 								prop.SetValue(item, recv.GetStr(prop.Name));
 							}
 						}
-						companyDict.Add(item.company_no, item);
+						dict.Add(item.company_no, item);
 						recv.Next();
 					}
+					companyDict = dict;
+					IsUpdated = true;
 				}
-				IsUpdated = true;
 			}
 		}
 

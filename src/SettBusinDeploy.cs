@@ -62,19 +62,20 @@ namespace JalviRel.Module.Pub.Sys
         }
 
         /// <summary>
-        /// Both collections are emptied and refilled under a lock on this instance. If Execute or
-        /// unpacking throws, the exception still reaches the caller, but IsUpdated is already true
-        /// and the collections may be empty or partly filled.
+        /// Both collections are refilled anew under a lock on this instance and replace the old
+        /// ones only at the end, so readers never see them change. If Execute or unpacking throws,
+        /// the exception still reaches the caller, but IsUpdated is already true and the
+        /// collections may be empty or partly filled.
         /// </summary>
         public void UpdateData(string flowId, IT2Context t2Context)
         {
             lock (this)
             {
+                List<SettBusinInfo> infoList = new List<SettBusinInfo>();
+                SortedSet<SettBusinSystem> systemSet = new SortedSet<SettBusinSystem>();
                 try
                 {
                     this.IsUpdated = false;
-                    this.businInfoList.Clear();
-                    this.businSystemDict.Clear();
 
                     SettArg_SettBusinDeployQueryFunc req = new SettArg_SettBusinDeployQueryFunc();
                     req.Owner = flowId;
@@ -139,16 +140,18 @@ namespace JalviRel.Module.Pub.Sys
                                     busInfo.Busin = SettBusinSystem.Unknown;
                                 }
 
-                                businInfoList.Add(busInfo);
+                                infoList.Add(busInfo);
                                 // SortedSet.Add ignores a subsystem that is already present, so
                                 // repeated codes keep one set entry.
-                                businSystemDict.Add(busInfo.Busin);
+                                systemSet.Add(busInfo.Busin);
                             }
                         }
                     }
                 }
                 finally
                 {
+                    this.businInfoList = infoList;
+                    this.businSystemDict = systemSet;
                     this.IsUpdated = true;
                 }
             }

@@ -719,9 +719,9 @@ namespace JalviRel.Module.Pub.Sys
                         WriteLog(50, 3, "StartInternal", Info.Caption + " 第[" + stage + "]批功能执行结束！", null);
                     }
 
-                    // An error reported by any call of this stage stops the flow after the whole
-                    // stage has finished, so no call is left running.
-                    if (Status == FlowStatus.Error)
+                    // An error or a cancel reported by any call of this stage stops the flow after
+                    // the whole stage has finished, so no call is left running.
+                    if (Status == FlowStatus.Error || Status == FlowStatus.Canceling)
                     {
                         break;
                     }

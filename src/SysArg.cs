@@ -177,8 +177,7 @@ namespace JalviRel.Module.Pub.Sys
                     unitSysParam.Owner = flowId;
                     unitSysParam.TimeOut = 60000;
                     unitSysParam.Execute(t2Context);
-                    // When a query fails, its object is not disposed here and the fields from that
-                    // query keep their reset defaults.
+                    // When a query fails, the fields from that query keep their reset defaults.
                     if (unitSysParam.ReturnCode == 0)
                     {
                         if (unitSysParam.RecvUnpacker != null && unitSysParam.RecvUnpacker.GetRowCount() > 0)
@@ -192,8 +191,8 @@ namespace JalviRel.Module.Pub.Sys
                             this.SystemName = unitSysParam.RecvUnpacker.GetStr("system_name");
                             this.CounterType = unitSysParam.RecvUnpacker.GetChar("counter_type");
                         }
-                        unitSysParam.Dispose();
                     }
+                    unitSysParam.Dispose();
 
                     //**********查询结算系统参数********
                     var sqlArg = new SDK.Pub.SqlQueryFunc();
@@ -213,8 +212,8 @@ namespace JalviRel.Module.Pub.Sys
 
                             SettSystemMode = sqlArg.RecvUnpacker.GetChar("settsys_mode");
                         }
-                        sqlArg.Dispose();
                     }
+                    sqlArg.Dispose();
 
                     // InitDate always mirrors the settlement date, and is 0 when settarg returns
                     // nothing.
@@ -282,10 +281,10 @@ namespace JalviRel.Module.Pub.Sys
             // the list is then empty.
             lock (this)
             {
+                Dictionary<int, BusinFlagItem> list = new Dictionary<int, BusinFlagItem>();
                 try
                 {
                     this.IsUpdated = false;
-                    this.flagList.Clear();
 
                     var func = new BusinFlagQueryFunc();
                     func.Owner = flowId;
@@ -312,17 +311,19 @@ namespace JalviRel.Module.Pub.Sys
                                 // Dictionary.Add throws on a repeated business_flag; the exception
                                 // leaves the lock, and the list keeps only the rows loaded before
                                 // it.
-                                this.flagList.Add(item.BusinessFlag, item);
+                                list.Add(item.BusinessFlag, item);
 
                                 func.RecvUnpacker.Next();
                             }
                             
                         }
                     }
+                    func.Dispose();
 
                 } 
                 finally
                 {
+                    this.flagList = list;
                     this.IsUpdated = true;
                 } 
             }

@@ -141,9 +141,10 @@ namespace JalviRel.Module.Pub.Sys
 
             if (disposing)
             {
+                _lockObj.Dispose();
             }
             // Runs from the finalizer too; after this every getter and UpdateData would hit a null
-            // dictionary.
+            // dictionary, or the lock that Dispose() released.
             if(_configDict != null)
             {
                 _configDict.Clear();

@@ -542,11 +542,16 @@ namespace JalviRel.Module.Pub.Sys
                             // Written with the same version string checked on load, so the next
                             // run can reuse it.
                             XmlTextWriter writer = new XmlTextWriter(filePath, Encoding.UTF8);
-
-                            //每个缩进级别使用两个空格
-                            writer.Formatting = Formatting.Indented;
-                            xmlDoc.Save(writer);
-                            writer.Close();
+                            try
+                            {
+                                //每个缩进级别使用两个空格
+                                writer.Formatting = Formatting.Indented;
+                                xmlDoc.Save(writer);
+                            }
+                            finally
+                            {
+                                writer.Close();
+                            }
                         }
                         catch (Exception e1)
                         {

@@ -181,9 +181,14 @@ namespace JalviRel.Module.Pub.Sys.Tests
                 Assert.Equal(FlowStatus.Error, failing.Status);
                 Assert.False(laterStageRan);
 
-                var canceled = new FuncFlow(context, false, f => f.Call(1, "select 1", -65));
+                var canceled = new FuncFlow(context, false, f =>
+                {
+                    f.Call(1, "select 1", -65);
+                    f.Action(2, stage => laterStageRan = true);
+                });
                 canceled.Start();
                 Assert.Equal(FlowStatus.Canceling, canceled.Status);
+                Assert.False(laterStageRan);
             }
         }
 

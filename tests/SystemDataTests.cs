@@ -180,6 +180,18 @@ insert into settbusindeploy values ('0', 'core', 'V0'), ('5', 'secu', 'V5'), ('Z
                 Assert.Equal("80000018", branchAccount.GetAccount(18, Const.CNST_BRANCHACCOUNTTYPE_FARE));
                 Assert.Equal(string.Empty, branchAccount.GetAccount(18, Const.CNST_BRANCHACCOUNTTYPE_INTEREST));
                 Assert.Equal(string.Empty, branchAccount.GetAccount(99, Const.CNST_BRANCHACCOUNTTYPE_FARE));
+
+                // A failed reload keeps the earlier data and does not count as an update.
+                backend.Query(1, "drop table allbranch; drop table company; drop table branchaccount");
+                branch.UpdateData("flow", backend.T2);
+                company.UpdateData("flow", backend.T2);
+                branchAccount.UpdateData("flow", backend.T2);
+                Assert.False(branch.IsUpdated);
+                Assert.Equal("city branch", branch.GetBranch(18).BranchName);
+                Assert.False(company.IsUpdated);
+                Assert.NotNull(company.GetCompany(1));
+                Assert.False(branchAccount.IsUpdated);
+                Assert.Equal("80000018", branchAccount.GetAccount(18, Const.CNST_BRANCHACCOUNTTYPE_FARE));
             }
         }
 
