@@ -46,13 +46,13 @@ namespace JalviRel.Module.Pub.Sys
 					while (!recv.IsEOF)
 					{
 						int branchNo = recv.GetInt("branch_no");
-						Dictionary<char, string> dictTmp = null;
-						if (!dict.TryGetValue(branchNo, out dictTmp))
+						Dictionary<char, string> acctDict = null;
+						if (!dict.TryGetValue(branchNo, out acctDict))
 						{
-							dictTmp = new Dictionary<char, string>();
-							dict.Add(branchNo, dictTmp);
+							acctDict = new Dictionary<char, string>();
+							dict.Add(branchNo, acctDict);
 						}
-						dictTmp[recv.GetChar("branch_acct_type")] = recv.GetStr("fund_account");
+						acctDict[recv.GetChar("branch_acct_type")] = recv.GetStr("fund_account");
 						recv.Next();
 					}
 					branchAcctDict = dict;
@@ -68,11 +68,11 @@ namespace JalviRel.Module.Pub.Sys
 		{
 			// An unknown branch and an unknown account type both give string.Empty rather than
 			// null, so callers should test for empty.
-			Dictionary<char, string> dictTmp = null;
-			if (branchAcctDict.TryGetValue(branchNo, out dictTmp))
+			Dictionary<char, string> acctDict = null;
+			if (branchAcctDict.TryGetValue(branchNo, out acctDict))
 			{
 				string acct = string.Empty;
-				if (dictTmp.TryGetValue(acctType, out acct))
+				if (acctDict.TryGetValue(acctType, out acct))
 				{
 					return acct;
 				}

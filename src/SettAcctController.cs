@@ -44,7 +44,7 @@ namespace JalviRel.Module.Pub.Sys
         private volatile int _finishedCount_QueryClientId;  // 账户获取-并行筛选任务数
         private volatile int _finishedCount_LoadAcct;       // 账户获取-并行加载任务数
         private SortedSet<string> _tradeAcctList;       // 交易账号列表
-        private SortedSet<string> _tradeAcctList2;      // 交易账号列表(bank_no@client_account)
+        private SortedSet<string> _clientAcctList;      // 交易账号列表(client_account@bank_no)
 
         /// <summary>
         /// 是否存在OnlyIncludeTable标签-仅转账户的模式
@@ -82,7 +82,7 @@ namespace JalviRel.Module.Pub.Sys
             this._clientIdList = new ConcurrentDictionary<string, int>();
             this._clientPieceList = new List<string>();
             this._tradeAcctList = new SortedSet<string>();
-            this._tradeAcctList2 = new SortedSet<string>();
+            this._clientAcctList = new SortedSet<string>();
 
             // 日终清算需要更新
             this._enableAcctTypes.Add('6');     // 证券账户
@@ -211,10 +211,10 @@ namespace JalviRel.Module.Pub.Sys
                 this._tradeAcctList.Clear();
                 this._tradeAcctList = null;
             }
-            if (this._tradeAcctList2 != null)
+            if (this._clientAcctList != null)
             {
-                this._tradeAcctList2.Clear();
-                this._tradeAcctList2 = null;
+                this._clientAcctList.Clear();
+                this._clientAcctList = null;
             }
             // 让类型知道自己已经被释放
             _disposed = true;
@@ -889,7 +889,7 @@ namespace JalviRel.Module.Pub.Sys
                         sbTradeAcct.Append(unpacker.GetStr(clientAcctFld));
                         sbTradeAcct.Append(TradeAcctSplitChar);
                         sbTradeAcct.Append(unpacker.GetStr(bankNoFld));
-                        this._tradeAcctList2.Add(sbTradeAcct.ToString());
+                        this._clientAcctList.Add(sbTradeAcct.ToString());
 
                         unpacker.Next();
                     }
@@ -932,7 +932,7 @@ namespace JalviRel.Module.Pub.Sys
                         sbTradeAcct.Append(unpacker.GetStr(clientAcctFld));
                         sbTradeAcct.Append(TradeAcctSplitChar);
                         sbTradeAcct.Append(unpacker.GetStr(bankNoFld));
-                        this._tradeAcctList2.Add(sbTradeAcct.ToString());
+                        this._clientAcctList.Add(sbTradeAcct.ToString());
 
                         unpacker.Next();
                     }
@@ -1010,7 +1010,7 @@ namespace JalviRel.Module.Pub.Sys
                 {
                     return this._tradeAcctList.Contains(bankAcct + TradeAcctSplitChar + bankNo);
                 }
-                return this._tradeAcctList2.Contains(clientAcct + TradeAcctSplitChar + bankNo);
+                return this._clientAcctList.Contains(clientAcct + TradeAcctSplitChar + bankNo);
             }
             else if (this._useIgnoreAcctMode == true)
             {
@@ -1018,7 +1018,7 @@ namespace JalviRel.Module.Pub.Sys
                 {
                     return !this._tradeAcctList.Contains(bankAcct + TradeAcctSplitChar + bankNo);
                 }
-                return !this._tradeAcctList2.Contains(clientAcct + TradeAcctSplitChar + bankNo);
+                return !this._clientAcctList.Contains(clientAcct + TradeAcctSplitChar + bankNo);
             }
             return true;
         }
@@ -1054,15 +1054,15 @@ namespace JalviRel.Module.Pub.Sys
                 IUnPacker unpacker = uft.RecvUnpacker;
                 if (unpacker != null)
                 {
-                    int stockFld = unpacker.FindFieldIndex("prod_account");
-                    int exchFld = unpacker.FindFieldIndex("prodta_no");
+                    int prodAcctFld = unpacker.FindFieldIndex("prod_account");
+                    int taNoFld = unpacker.FindFieldIndex("prodta_no");
                     while (unpacker.IsEOF == false)
                     {
                         sbTradeAcct.Clear();
                         // The key is prodAcct@taNo, matching CheckProdAcct.
-                        sbTradeAcct.Append(unpacker.GetStr(stockFld));
+                        sbTradeAcct.Append(unpacker.GetStr(prodAcctFld));
                         sbTradeAcct.Append(TradeAcctSplitChar);
-                        sbTradeAcct.Append(unpacker.GetStr(exchFld));
+                        sbTradeAcct.Append(unpacker.GetStr(taNoFld));
                         unpacker.Next();
                         this._tradeAcctList.Add(sbTradeAcct.ToString());
                     }
@@ -1090,14 +1090,14 @@ namespace JalviRel.Module.Pub.Sys
                 IUnPacker unpacker = uft.RecvUnpacker;
                 if (unpacker != null)
                 {
-                    int stockFld = unpacker.FindFieldIndex("prod_account");
-                    int exchFld = unpacker.FindFieldIndex("prodta_no");
+                    int prodAcctFld = unpacker.FindFieldIndex("prod_account");
+                    int taNoFld = unpacker.FindFieldIndex("prodta_no");
                     while (unpacker.IsEOF == false)
                     {
                         sbTradeAcct.Clear();
-                        sbTradeAcct.Append(unpacker.GetStr(stockFld));
+                        sbTradeAcct.Append(unpacker.GetStr(prodAcctFld));
                         sbTradeAcct.Append(TradeAcctSplitChar);
-                        sbTradeAcct.Append(unpacker.GetStr(exchFld));
+                        sbTradeAcct.Append(unpacker.GetStr(taNoFld));
                         unpacker.Next();
                         this._tradeAcctList.Add(sbTradeAcct.ToString());
                     }

@@ -34,12 +34,12 @@ namespace JalviRel.Module.Pub.Sys
         }
         #endregion
 
-        private System.Collections.Generic.List<SettBusinInfo> businInfoList;
+        private List<SettBusinInfo> businInfoList;
         /// <summary>
         /// This holds only the distinct subsystems and answers Contains; the list beside it keeps
         /// every row, duplicates included.
         /// </summary>
-        private System.Collections.Generic.SortedSet<SettBusinSystem> businSystemDict;
+        private SortedSet<SettBusinSystem> businSystemSet;
 
         /// <summary>
         /// This becomes true after every refresh, including one that failed or returned no rows, so
@@ -52,13 +52,13 @@ namespace JalviRel.Module.Pub.Sys
         public SettBusinDeploy()
         {
             businInfoList = new List<SettBusinInfo>();
-            businSystemDict = new SortedSet<SettBusinSystem>();
+            businSystemSet = new SortedSet<SettBusinSystem>();
             IsUpdated = false;
         }
 
         public bool Contains(SettBusinSystem settBusin)
         {
-            return businSystemDict.Contains(settBusin);
+            return businSystemSet.Contains(settBusin);
         }
 
         /// <summary>
@@ -87,18 +87,18 @@ namespace JalviRel.Module.Pub.Sys
                     // with IsUpdated true.
                     if (req.ReturnCode == 0)
                     {
-                        IUnPacker rcvPocker = req.RecvUnpacker;
-                        if (rcvPocker != null)
+                        IUnPacker unpacker = req.RecvUnpacker;
+                        if (unpacker != null)
                         {
-                            while (!rcvPocker.IsEOF)
+                            while (!unpacker.IsEOF)
                             {
-                                char busin_flow = rcvPocker.GetChar("busin_flow");
-                                var businsysName = rcvPocker.GetStr("businsys_name");
-                                var versionNo = rcvPocker.GetStr("version_no");
+                                char busin_flow = unpacker.GetChar("busin_flow");
+                                var businsysName = unpacker.GetStr("businsys_name");
+                                var versionNo = unpacker.GetStr("version_no");
 
                                 // The cursor moves on before the row is mapped, so the loop always
                                 // advances whatever the code value is.
-                                rcvPocker.Next();
+                                unpacker.Next();
 
                                 SettBusinInfo busInfo = new SettBusinInfo();
                                 busInfo.Name = businsysName;
@@ -151,7 +151,7 @@ namespace JalviRel.Module.Pub.Sys
                 finally
                 {
                     this.businInfoList = infoList;
-                    this.businSystemDict = systemSet;
+                    this.businSystemSet = systemSet;
                     this.IsUpdated = true;
                 }
             }

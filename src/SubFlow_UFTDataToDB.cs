@@ -144,7 +144,7 @@ namespace JalviRel.Module.Pub.Sys
                                var t2Func = s as T2FuncBase;
                                if (t2Func.ReturnCode == 0)
                                {
-                                   var unpacker = t2Func.RecvUnpacker as IUnPacker;
+                                   var unpacker = t2Func.RecvUnpacker;
                                    if (unpacker != null)
                                    {
                                        while (!unpacker.IsEOF)
@@ -228,47 +228,47 @@ namespace JalviRel.Module.Pub.Sys
                         foreach (var fundAcctPiece in this.fundAcctPieceList)
                         {
                             #region 第一笔业务参数
-                            var func1 = new SettArg_UFTDataWriteToDBClearFunc();
-                            func1.TimeOut = 300000;
-                            func1.Request.InitDate = this.FlowContext.InitDate;
-                            func1.Request.BatchNo = this.FlowContext.BatchNo;
-                            func1.Request.FlowId = this.FlowContext.FlowId;
-                            func1.Request.FlowKind = this.FlowContext.ConfigInfo.FlowKind;
-                            func1.Request.SettNodeGroupId = this.settNodeGroupId;
-                            func1.Request.TableName = table;
+                            var clearFunc = new SettArg_UFTDataWriteToDBClearFunc();
+                            clearFunc.TimeOut = 300000;
+                            clearFunc.Request.InitDate = this.FlowContext.InitDate;
+                            clearFunc.Request.BatchNo = this.FlowContext.BatchNo;
+                            clearFunc.Request.FlowId = this.FlowContext.FlowId;
+                            clearFunc.Request.FlowKind = this.FlowContext.ConfigInfo.FlowKind;
+                            clearFunc.Request.SettNodeGroupId = this.settNodeGroupId;
+                            clearFunc.Request.TableName = table;
                             // This branch is only reached in preserve mode, so ActionIn is 1
                             // unless the controller also reports ignore mode, in which case 2
                             // takes precedence.
                             if (this.settAcctController.UseIgnoreAcctMode)
                             {
-                                func1.Request.ActionIn = 2;
+                                clearFunc.Request.ActionIn = 2;
                             }
                             else if (this.settAcctController.UsePreserveAcctMode)
                             {
-                                func1.Request.ActionIn = 1;
+                                clearFunc.Request.ActionIn = 1;
                             }
-                            func1.Request.DeleteCondition = fundAcctPiece;
+                            clearFunc.Request.DeleteCondition = fundAcctPiece;
                             #endregion
 
-                            this.AddFunc(stage, func1);
+                            this.AddFunc(stage, clearFunc);
                         }
                     }
                     else
                     {
                         #region 第一笔业务参数
-                        var func1 = new SettArg_UFTDataWriteToDBClearFunc();
-                        func1.TimeOut = 300000;
-                        func1.Request.InitDate = this.FlowContext.InitDate;
-                        func1.Request.BatchNo = this.FlowContext.BatchNo;
-                        func1.Request.FlowId = this.FlowContext.FlowId;
-                        func1.Request.FlowKind = this.FlowContext.ConfigInfo.FlowKind;
-                        func1.Request.SettNodeGroupId = this.settNodeGroupId;
-                        func1.Request.TableName = table;
-                        func1.Request.ActionIn = 0;
-                        func1.Request.DeleteCondition = string.Empty;
+                        var clearFunc = new SettArg_UFTDataWriteToDBClearFunc();
+                        clearFunc.TimeOut = 300000;
+                        clearFunc.Request.InitDate = this.FlowContext.InitDate;
+                        clearFunc.Request.BatchNo = this.FlowContext.BatchNo;
+                        clearFunc.Request.FlowId = this.FlowContext.FlowId;
+                        clearFunc.Request.FlowKind = this.FlowContext.ConfigInfo.FlowKind;
+                        clearFunc.Request.SettNodeGroupId = this.settNodeGroupId;
+                        clearFunc.Request.TableName = table;
+                        clearFunc.Request.ActionIn = 0;
+                        clearFunc.Request.DeleteCondition = string.Empty;
                         #endregion
 
-                        this.AddFunc(stage, func1);
+                        this.AddFunc(stage, clearFunc);
 
                         this.WriteLog(LogRank.Info, 7, "UFTDataWriteToDBClear", "自动回库清理" + table, null);
                     }
@@ -286,17 +286,17 @@ namespace JalviRel.Module.Pub.Sys
                 {
                     #region 第一笔业务参数
 
-                    var func1 = new SettArg_UFTDataWriteToDBFunc();
-                    func1.TimeOut = 600000;
-                    func1.Request.InitDate = this.FlowContext.InitDate;
-                    func1.Request.BatchNo = this.FlowContext.BatchNo;
-                    func1.Request.FlowId = this.FlowContext.FlowId;
-                    func1.Request.FlowKind = this.FlowContext.ConfigInfo.FlowKind;
-                    func1.Request.SettNodeGroupId = this.settNodeGroupId;
-                    func1.Request.TableName = table;
+                    var writeFunc = new SettArg_UFTDataWriteToDBFunc();
+                    writeFunc.TimeOut = 600000;
+                    writeFunc.Request.InitDate = this.FlowContext.InitDate;
+                    writeFunc.Request.BatchNo = this.FlowContext.BatchNo;
+                    writeFunc.Request.FlowId = this.FlowContext.FlowId;
+                    writeFunc.Request.FlowKind = this.FlowContext.ConfigInfo.FlowKind;
+                    writeFunc.Request.SettNodeGroupId = this.settNodeGroupId;
+                    writeFunc.Request.TableName = table;
                     // Every write reply goes through the row-count check below.
-                    func1.FuncReply = this.FuncReply_UFTDataWriteToDB;
-                    funcList.Add(func1);
+                    writeFunc.FuncReply = this.FuncReply_UFTDataWriteToDB;
+                    funcList.Add(writeFunc);
 
                     this.WriteLog(LogRank.Info, 7, "UFTDataWriteToDB", "自动回库" + table, null);
 
@@ -321,7 +321,7 @@ namespace JalviRel.Module.Pub.Sys
                 if (func.ReturnCode == 0)
                 {
                     //记录数校核
-                    var unpacker = func.RecvUnpacker as IUnPacker;
+                    var unpacker = func.RecvUnpacker;
                     if (unpacker != null)
                     {
                         // split_type is read but not used in the check.

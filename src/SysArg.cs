@@ -173,26 +173,26 @@ namespace JalviRel.Module.Pub.Sys
                     this.ExecuteDate = 0;
                     this.CounterType = '0';
                     //**********资金日终系统参数查询********
-                    var unitSysParam = new 资金日终_系统参数查询_Func();
-                    unitSysParam.Owner = flowId;
-                    unitSysParam.TimeOut = 60000;
-                    unitSysParam.Execute(t2Context);
+                    var sysParamFunc = new 资金日终_系统参数查询_Func();
+                    sysParamFunc.Owner = flowId;
+                    sysParamFunc.TimeOut = 60000;
+                    sysParamFunc.Execute(t2Context);
                     // When a query fails, the fields from that query keep their reset defaults.
-                    if (unitSysParam.ReturnCode == 0)
+                    if (sysParamFunc.ReturnCode == 0)
                     {
-                        if (unitSysParam.RecvUnpacker != null && unitSysParam.RecvUnpacker.GetRowCount() > 0)
+                        if (sysParamFunc.RecvUnpacker != null && sysParamFunc.RecvUnpacker.GetRowCount() > 0)
                         {
-                            this.MainBranchNo = unitSysParam.RecvUnpacker.GetInt("main_branch_no");
-                            this.MainBranchName = unitSysParam.RecvUnpacker.GetStr("main_branch_name");
+                            this.MainBranchNo = sysParamFunc.RecvUnpacker.GetInt("main_branch_no");
+                            this.MainBranchName = sysParamFunc.RecvUnpacker.GetStr("main_branch_name");
                             // init_date from this query fills TradeDate; the settlement date comes
                             // from settarg below.
-                            this.TradeDate = unitSysParam.RecvUnpacker.GetInt("init_date");
-                            this.Status = unitSysParam.RecvUnpacker.GetChar("sys_status");
-                            this.SystemName = unitSysParam.RecvUnpacker.GetStr("system_name");
-                            this.CounterType = unitSysParam.RecvUnpacker.GetChar("counter_type");
+                            this.TradeDate = sysParamFunc.RecvUnpacker.GetInt("init_date");
+                            this.Status = sysParamFunc.RecvUnpacker.GetChar("sys_status");
+                            this.SystemName = sysParamFunc.RecvUnpacker.GetStr("system_name");
+                            this.CounterType = sysParamFunc.RecvUnpacker.GetChar("counter_type");
                         }
                     }
-                    unitSysParam.Dispose();
+                    sysParamFunc.Dispose();
 
                     //**********查询结算系统参数********
                     var sqlArg = new SDK.Pub.SqlQueryFunc();
@@ -219,7 +219,7 @@ namespace JalviRel.Module.Pub.Sys
                     // nothing.
                     this.InitDate = this.SettDate;
 
-                    var now = System.DateTime.Now;
+                    var now = DateTime.Now;
                     this.CurrDate = now.Year * 10000 + now.Month * 100 + now.Day;
                     this.CurrTime = now.Hour * 10000 + now.Minute * 100 + now.Second;
                     this.CurrMilliTime = this.CurrTime * 1000 + now.Millisecond;

@@ -228,15 +228,15 @@ namespace JalviRel.Module.Pub.Sys
                 // subsystem 1.
                 if (_mainBranchNo <= 0)
                 {
-                    SDK.Pub.SqlQueryFunc qFuc = new SDK.Pub.SqlQueryFunc();
-                    qFuc.Owner = flowId;
-                    qFuc.TimeOut = 60000;
-                    qFuc.Request.Sql = "select * from sysarg";
-                    qFuc.Request.SubSystemId = 1;
-                    qFuc.Execute(t2Context, null);
-                    if (qFuc.ReturnCode == 0)
+                    SDK.Pub.SqlQueryFunc sqlQuery = new SDK.Pub.SqlQueryFunc();
+                    sqlQuery.Owner = flowId;
+                    sqlQuery.TimeOut = 60000;
+                    sqlQuery.Request.Sql = "select * from sysarg";
+                    sqlQuery.Request.SubSystemId = 1;
+                    sqlQuery.Execute(t2Context, null);
+                    if (sqlQuery.ReturnCode == 0)
                     {
-                        IUnPacker unpacker = qFuc.RecvUnpacker;
+                        IUnPacker unpacker = sqlQuery.RecvUnpacker;
                         if (unpacker != null && !unpacker.IsEOF)
                         {
                             _mainBranchNo = unpacker.GetInt("branch_no");

@@ -169,7 +169,7 @@ namespace JalviRel.Module.Pub.Sys
                 string filePath = Path.Combine(t2Context.ConfigContext.ConfigDirectory, "tradenode_dbinfo.xml");
 
                 Dictionary<int, List<NodeDBInfo>> nodeInfoList = new Dictionary<int, List<NodeDBInfo>>();
-                Dictionary<int, SysdeployItem> missingFundTradeDeployList = new Dictionary<int, SysdeployItem>();
+                Dictionary<int, SysdeployItem> missingFundTradeDeployInFile = new Dictionary<int, SysdeployItem>();
 
                 // Any problem with the cache (absent, unreadable, wrong version, no items) turns
                 // this into a forced refresh, so the file is only a shortcut and never the sole
@@ -241,7 +241,7 @@ namespace JalviRel.Module.Pub.Sys
                                                 sysDeployItem.SubsysId = 8;
                                                 sysDeployItem.DBName = xmlNodeDbInfo.GetAttribute("db_name");
                                                 sysDeployItem.DBUserName = xmlNodeDbInfo.GetAttribute("db_user");
-                                                missingFundTradeDeployList.Add(nodeId, sysDeployItem);
+                                                missingFundTradeDeployInFile.Add(nodeId, sysDeployItem);
                                             }
                                         }
                                     }
@@ -276,15 +276,15 @@ namespace JalviRel.Module.Pub.Sys
                     // list below; the file values are only merged in afterwards.
                     this.missingFundTradeDeployList.Clear();
 
-                    StringBuilder sql1 = new StringBuilder();
-                    sql1.Append("select a.* ");
-                    sql1.Append("  from sysnode a ");
-                    sql1.Append(" where exists(select 1 ");
-                    sql1.Append("                from sysnodedeploy b ");
-                    sql1.Append("               where b.sysnode_id = a.sysnode_id) ");
+                    StringBuilder sysnodeSql = new StringBuilder();
+                    sysnodeSql.Append("select a.* ");
+                    sysnodeSql.Append("  from sysnode a ");
+                    sysnodeSql.Append(" where exists(select 1 ");
+                    sysnodeSql.Append("                from sysnodedeploy b ");
+                    sysnodeSql.Append("               where b.sysnode_id = a.sysnode_id) ");
                     // Node 0 and subsystem 1 are the target for the three catalogue queries; only
                     // nodes with at least one deployment are loaded.
-                    T2FuncBase sysnodeFunc = GetSqlQueryFunc(flowId, isStandalone, sql1.ToString(), 0, 1);
+                    T2FuncBase sysnodeFunc = GetSqlQueryFunc(flowId, isStandalone, sysnodeSql.ToString(), 0, 1);
                     sysnodeFunc.Execute(t2Context, pubInfo);
                     if (sysnodeFunc.ReturnCode == 0 && sysnodeFunc.RecvUnpacker != null)
                     {
@@ -397,7 +397,7 @@ namespace JalviRel.Module.Pub.Sys
                             SysdeployItem itemInFile = null;
                             // The local dictionary holds the cache file contents; the field holds
                             // the nodes found now, so stale nodes in the file are ignored.
-                            if (missingFundTradeDeployList.TryGetValue(item.Key, out itemInFile))
+                            if (missingFundTradeDeployInFile.TryGetValue(item.Key, out itemInFile))
                             {
                                 item.Value.DBName = itemInFile.DBName;
                                 item.Value.DBUserName = itemInFile.DBUserName;
@@ -502,9 +502,8 @@ namespace JalviRel.Module.Pub.Sys
                             XmlDocument xmlDoc = new XmlDocument();
 
                             // <?xml version="1.0" encoding="UTF-8"?>
-                            XmlDeclaration xmldecl;
-                            xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "UTF-8", null);
-                            xmlDoc.AppendChild(xmldecl);
+                            XmlDeclaration xmlDecl = xmlDoc.CreateXmlDeclaration("1.0", "UTF-8", null);
+                            xmlDoc.AppendChild(xmlDecl);
 
                             // <dbinfo version="20190409">
                             XmlElement xmlDbInfo = xmlDoc.CreateElement("dbinfo");
@@ -553,9 +552,9 @@ namespace JalviRel.Module.Pub.Sys
                                 writer.Close();
                             }
                         }
-                        catch (Exception e1)
+                        catch (Exception ex)
                         {
-                            Console.WriteLine(e1.ToString());
+                            Console.WriteLine(ex.ToString());
                         }
                     }
                 }
@@ -597,7 +596,7 @@ namespace JalviRel.Module.Pub.Sys
                     log.Stage = "UpdateData";
                     log.Category = 4;
                     log.Content = "SQL语句["
-                        + (func as ISqlQueryFunc).GetQuerySql()
+                        + func.GetQuerySql()
                         + "]执行失败！错误号："
                         + func.ReturnCode + " 错误信息：" + func.ErrorInfo
                         + " 错误路径：" + func.ErrorPathInfo;
@@ -728,20 +727,20 @@ namespace JalviRel.Module.Pub.Sys
 
                     if (dbInfo != null)
                     {
-                        string uniqudle = "";
+                        string uniqueKey = "";
                         if (!string.IsNullOrWhiteSpace(dbInfo.DBName))
                         {
-                            uniqudle = dbInfo.DBName + "_&&_" + dbInfo.DBUserName;
+                            uniqueKey = dbInfo.DBName + "_&&_" + dbInfo.DBUserName;
                         }
                         else
                         {
                             // 针对数据库连接失败的情形，数据库名设置为bad_+序号
-                            uniqudle = "bad_" + badCount.ToString();
+                            uniqueKey = "bad_" + badCount.ToString();
                         }
 
-                        if (!list.ContainsKey(uniqudle))
+                        if (!list.ContainsKey(uniqueKey))
                         {
-                            list.Add(uniqudle, item);
+                            list.Add(uniqueKey, item);
                         }
                     }
                 }
@@ -781,10 +780,10 @@ namespace JalviRel.Module.Pub.Sys
                             // handling above.
                             if (!string.IsNullOrWhiteSpace(dbInfo.DBName))
                             {
-                                string uniqudle = dbInfo.DBName + "_&&_" + dbInfo.DBUserName;
-                                if (!list.ContainsKey(uniqudle))
+                                string uniqueKey = dbInfo.DBName + "_&&_" + dbInfo.DBUserName;
+                                if (!list.ContainsKey(uniqueKey))
                                 {
-                                    list.Add(uniqudle, item);
+                                    list.Add(uniqueKey, item);
                                 }
                             }
                         }
