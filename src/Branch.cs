@@ -42,7 +42,7 @@ namespace JalviRel.Module.Pub.Sys
 				// Query timeout passed to the request; the unit is not shown here.
 				func.TimeOut                = 60000;
 				func.Request.Sql = "select * from allbranch";
-				func.Request.SubSystemId = 1;
+				func.Request.SubSystemId = BusinSystem.USER;
 				func.Execute(t2Context, null);
 				// A non-zero return code or a missing result set keeps the earlier table.
 				if (func.ReturnCode == 0 && func.RecvUnpacker != null)

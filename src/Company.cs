@@ -40,7 +40,7 @@ namespace JalviRel.Module.Pub.Sys
 				func.Owner = flowId;
 				func.TimeOut = 60000;
 				func.Request.Sql = "select * from company";
-				func.Request.SubSystemId = 1;
+				func.Request.SubSystemId = BusinSystem.USER;
 				func.Execute(t2Context, null);
 				if (func.ReturnCode == 0 && func.RecvUnpacker != null)
 				{

@@ -512,72 +512,72 @@ namespace JalviRel.Module.Pub.Sys
             // 根据脚本中的账户名初步判断用哪个系统执行
             // 清算关心的客户账户: 资金账户/证券账户/银行账号
             // (正式投产环境一定要把公共账户也排除, 在数据清理工具中体现)
-            int subsystem = 1;
+            int subsystem = BusinSystem.USER;
             // The checks are plain substring tests in this order, so the first schema prefix found
             // anywhere in the text decides the subsystem. "hs_data." and "hs_his." both map to 9.
             if (table.IndexOf("hs_user."    ) >= 0)
             {
-                subsystem = 1;
+                subsystem = BusinSystem.USER;
             }
             else if (table.IndexOf("hs_asset."   ) >= 0)
             {
-                subsystem = 2;
+                subsystem = BusinSystem.ASSET;
             }
             else if (table.IndexOf("hs_secu."    ) >= 0)
             {
-                subsystem = 3;
+                subsystem = BusinSystem.SECU;
             }
             else if (table.IndexOf("hs_ofund."   ) >= 0)
             {
-                subsystem = 4;
+                subsystem = BusinSystem.OFUND;
             }
             else if (table.IndexOf("hs_bond."    ) >= 0)
             {
-                subsystem = 5;
+                subsystem = BusinSystem.BOND;
             }
             else if (table.IndexOf("hs_crdt."    ) >= 0)
             {
-                subsystem = 6;
+                subsystem = BusinSystem.CRDT;
             }
             else if (table.IndexOf("hs_sett."    ) >= 0)
             {
-                subsystem = 7;
+                subsystem = BusinSystem.SETT;
             }
             else if (table.IndexOf("hs_fund."    ) >= 0)
             {
-                subsystem = 8;
+                subsystem = BusinSystem.FUND;
             }
             else if (table.IndexOf("hs_data."    ) >= 0)
             {
-                subsystem = 9;
+                subsystem = BusinSystem.DATA;
             }
             else if (table.IndexOf("hs_his." ) >= 0)
             {
-                subsystem = 9;
+                subsystem = BusinSystem.DATA;
             }
             else if (table.IndexOf("hs_prod."    ) >= 0)
             {
-                subsystem = 15;
+                subsystem = BusinSystem.PROD;
             }
             else if (table.IndexOf("hs_opt."     ) >= 0)
             {
-                subsystem = 18;
+                subsystem = BusinSystem.OPT;
             }
             else if (table.IndexOf("hs_cbs."     ) >= 0)
             {
-                subsystem = 40;
+                subsystem = BusinSystem.HKTRADE;
             }
             else if (table.IndexOf("hs_cash."    ) >= 0)
             {
-                subsystem = 53;
+                subsystem = BusinSystem.CASH;
             }
             else if (table.IndexOf("hs_settarg." ) >= 0)
             {
-                subsystem = 71;
+                subsystem = BusinSystem.SETTARG;
             }
             else if (table.IndexOf("hs_settplus.") >= 0)
             {
-                subsystem = 72;
+                subsystem = BusinSystem.SETTUFT;
             }
             else
             {
@@ -640,7 +640,7 @@ namespace JalviRel.Module.Pub.Sys
                     builder.Append(')');
                     // The second query goes to fundaccount, so the subsystem is switched to 2
                     // whatever schema the original script named.
-                    subsystem = 2;
+                    subsystem = BusinSystem.ASSET;
                 }
             }
             else

@@ -23,7 +23,7 @@ namespace JalviRel.Module.Pub.Sys
         /// <summary>
         /// 功能码
         /// </summary>
-        public const string CurrSubFlowId = "UFTDataToDB";
+        public const string CurrSubFlowId = SubFlowIdCollections.SubFlowId_UFTDataToDB;
         /// <summary>
         /// 功能标题
         /// </summary>
@@ -61,7 +61,7 @@ namespace JalviRel.Module.Pub.Sys
             // For the DataSync, SysInit and SettFinal flows the node group is forced to -1, so
             // every clear and write request in those flows carries -1 instead of the configured
             // group.
-            if (this.FlowContext.FlowId == "DataSync" || this.FlowContext.FlowId == "SysInit" || this.FlowContext.FlowId == "SettFinal")
+            if (this.FlowContext.FlowId == FlowIdCollections.DataSync || this.FlowContext.FlowId == FlowIdCollections.SysInit || this.FlowContext.FlowId == FlowIdCollections.SettFinal)
             {
                 this.settNodeGroupId = -1;
             }
@@ -133,7 +133,7 @@ namespace JalviRel.Module.Pub.Sys
                    {
                        var func = new SDK.Pub.SqlQueryFunc();
                        func.TimeOut = 180000;
-                       func.Request.SubSystemId = 2;
+                       func.Request.SubSystemId = BusinSystem.ASSET;
                        func.Request.Sql = "select fund_account from fundaccount where client_id in (" + clientIdPiece + ")";
                        // Replies can arrive concurrently, which is why the accounts go into a
                        // ConcurrentBag; the bag gives no order and does not drop duplicates.

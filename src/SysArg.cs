@@ -199,7 +199,7 @@ namespace JalviRel.Module.Pub.Sys
                     sqlArg.Owner = flowId;
                     sqlArg.TimeOut = 60000;
                     sqlArg.Request.Sql = "select * from settarg";
-                    sqlArg.Request.SubSystemId = 71;
+                    sqlArg.Request.SubSystemId = BusinSystem.SETTARG;
                     sqlArg.Execute(t2Context);
                     if (sqlArg.ReturnCode == 0)
                     {

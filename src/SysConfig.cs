@@ -232,7 +232,7 @@ namespace JalviRel.Module.Pub.Sys
                     sqlQuery.Owner = flowId;
                     sqlQuery.TimeOut = 60000;
                     sqlQuery.Request.Sql = "select * from sysarg";
-                    sqlQuery.Request.SubSystemId = 1;
+                    sqlQuery.Request.SubSystemId = BusinSystem.USER;
                     sqlQuery.Execute(t2Context, null);
                     if (sqlQuery.ReturnCode == 0)
                     {

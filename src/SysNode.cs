@@ -193,7 +193,7 @@ namespace JalviRel.Module.Pub.Sys
                                 // Only a file written with the same DB_CONFIG_VERSION is read; any
                                 // other version leaves nodeInfoList empty, which forces a refresh
                                 // below.
-                                if (version == "20190409")
+                                if (version == DB_CONFIG_VERSION)
                                 {
                                     XmlNodeList combinedTradeNodes = xmlDbInfo.SelectNodes("item");
                                     if (combinedTradeNodes != null)
@@ -238,7 +238,7 @@ namespace JalviRel.Module.Pub.Sys
                                                 SysdeployItem sysDeployItem = new SysdeployItem();
                                                 // Missing items are always for subsystem 8; the
                                                 // file's own subsys_id attribute is not read back.
-                                                sysDeployItem.SubsysId = 8;
+                                                sysDeployItem.SubsysId = BusinSystem.FUND;
                                                 sysDeployItem.DBName = xmlNodeDbInfo.GetAttribute("db_name");
                                                 sysDeployItem.DBUserName = xmlNodeDbInfo.GetAttribute("db_user");
                                                 missingFundTradeDeployInFile.Add(nodeId, sysDeployItem);
@@ -284,7 +284,7 @@ namespace JalviRel.Module.Pub.Sys
                     sysnodeSql.Append("               where b.sysnode_id = a.sysnode_id) ");
                     // Node 0 and subsystem 1 are the target for the three catalogue queries; only
                     // nodes with at least one deployment are loaded.
-                    T2FuncBase sysnodeFunc = GetSqlQueryFunc(flowId, isStandalone, sysnodeSql.ToString(), 0, 1);
+                    T2FuncBase sysnodeFunc = GetSqlQueryFunc(flowId, isStandalone, sysnodeSql.ToString(), 0, BusinSystem.USER);
                     sysnodeFunc.Execute(t2Context, pubInfo);
                     if (sysnodeFunc.ReturnCode == 0 && sysnodeFunc.RecvUnpacker != null)
                     {
@@ -298,7 +298,7 @@ namespace JalviRel.Module.Pub.Sys
                         }
                     }
 
-                    T2FuncBase sysdeployFunc = GetSqlQueryFunc(flowId, isStandalone, "select * from sysdeploy", 0, 1);
+                    T2FuncBase sysdeployFunc = GetSqlQueryFunc(flowId, isStandalone, "select * from sysdeploy", 0, BusinSystem.USER);
                     sysdeployFunc.Execute(t2Context, pubInfo);
                     if (sysdeployFunc.ReturnCode == 0 && sysdeployFunc.RecvUnpacker != null)
                     {
@@ -312,7 +312,7 @@ namespace JalviRel.Module.Pub.Sys
 
                     // Must run after the sysnode query, because AddNodeDeploy drops rows whose
                     // node is not already in nodeList.
-                    T2FuncBase sysnodedeployFunc = GetSqlQueryFunc(flowId, isStandalone, "select * from sysnodedeploy", 0, 1);
+                    T2FuncBase sysnodedeployFunc = GetSqlQueryFunc(flowId, isStandalone, "select * from sysnodedeploy", 0, BusinSystem.USER);
                     sysnodedeployFunc.Execute(t2Context, pubInfo);
                     if (sysnodedeployFunc.ReturnCode == 0 && sysnodedeployFunc.RecvUnpacker != null)
                     {
@@ -328,7 +328,7 @@ namespace JalviRel.Module.Pub.Sys
                     for (int i = nodeList.Count - 1; i >= 0; i--)
                     {
                         var nodeItem = nodeList[i];
-                        if (nodeItem.NodeVersion != "0")
+                        if (nodeItem.NodeVersion != SysNodeVersion.UF20)
                         {
                             // 存储过程版本的只有core_sp子系统
                             if (!nodeItem.DeployCollection.Contains(40))
@@ -346,10 +346,10 @@ namespace JalviRel.Module.Pub.Sys
                             continue;
                         }
 
-                        if (!nodeItem.DeployList.Contains(8))
+                        if (!nodeItem.DeployList.Contains(BusinSystem.FUND))
                         {
                             SysdeployItem sysDeployItem = new SysdeployItem();
-                            sysDeployItem.SubsysId = 8;
+                            sysDeployItem.SubsysId = BusinSystem.FUND;
                             sysDeployItem.DBName = string.Empty;
                             sysDeployItem.DBUserName = string.Empty;
                             this.missingFundTradeDeployList.Add(nodeItem.NodeId, sysDeployItem);
@@ -684,7 +684,7 @@ namespace JalviRel.Module.Pub.Sys
         {
             // For subsystem 8 callers get one node per distinct database instead of every node
             // that deploys it.
-            if (subSysId == 8)
+            if (subSysId == BusinSystem.FUND)
             {
                 return GetTradeNodeCollectionWithUniqueDB(subSysId);
             }
@@ -748,13 +748,13 @@ namespace JalviRel.Module.Pub.Sys
                 ++badCount;
             }
 
-            if (subSysId == 8)
+            if (subSysId == BusinSystem.FUND)
             {
                 // 若是资金账务，且没有部署if+，则拿到资金账务合并节点的数据库列表
                 foreach (SysnodeItem item in this.nodeList)
                 {
                     if (item.NodeType == SysNodeType.TRADECENTER
-                        && !item.DeployList.Contains(8))
+                        && !item.DeployList.Contains(BusinSystem.FUND))
                     {
                         SysdeployItem dbInfo = null;
                         foreach (var subsysItem in item.SysDeployList)
