@@ -85,8 +85,8 @@ namespace JalviRel.Module.Pub.Sys
             this._clientAcctList = new SortedSet<string>();
 
             // 日终清算需要更新
-            this._enableAcctTypes.Add('6');     // 证券账户
-            this._enableAcctTypes.Add('1');     // 资金账户
+            this._enableAcctTypes.Add(AcctType.CLIENT_ID);     // 客户号
+            this._enableAcctTypes.Add(AcctType.FUND_ACCT);     // 资金账户
 
             if (flowCustomData != null)
             {
@@ -701,7 +701,7 @@ namespace JalviRel.Module.Pub.Sys
         {
             // The account list is read from the first node serving business '6'. The method
             // assumes that list is not empty.
-            IReadOnlyList<ISettNodeInfo> nodeList = flow.SettNodeService.GetValidNodeListByBusi(flow.FlowId, flow.ConfigInfo.FlowKind, flow.BatchNo, '6');
+            IReadOnlyList<ISettNodeInfo> nodeList = flow.SettNodeService.GetValidNodeListByBusi(flow.FlowId, flow.ConfigInfo.FlowKind, flow.BatchNo, BusinessProp.Secu);
             StringBuilder sbTradeAcct = new StringBuilder();
             // 保留
             if (this._usePreserveAcctMode == true)
@@ -715,7 +715,7 @@ namespace JalviRel.Module.Pub.Sys
                 uft.Request.FlowKind = flow.ConfigInfo.FlowKind;
                 // Account type '5' asks for stock accounts with the stock_account and
                 // exchange_type fields.
-                uft.Request.AcctType = '5';
+                uft.Request.AcctType = AcctType.SECU_ACCT;
                 IESBMessage send = uft.GetSendESB(flow.T2Context);
                 send.GetTag(46).SetInt(nodeList[0].NodeId, 0);
                 uft.Execute(flow.T2Context, flow.PubInfo);
@@ -755,7 +755,7 @@ namespace JalviRel.Module.Pub.Sys
                 uft.Request.BatchNo = flow.BatchNo;
                 uft.Request.FlowId = flow.FlowId;
                 uft.Request.FlowKind = flow.ConfigInfo.FlowKind;
-                uft.Request.AcctType = '5';
+                uft.Request.AcctType = AcctType.SECU_ACCT;
                 IESBMessage send = uft.GetSendESB(flow.T2Context);
                 send.GetTag(46).SetInt(nodeList[0].NodeId, 0);
                 uft.Execute(flow.T2Context, flow.PubInfo);
@@ -846,7 +846,7 @@ namespace JalviRel.Module.Pub.Sys
         public bool PrepareBankAcct(IFlowContext flow)
         {
             // The list comes from the first node serving business '5'.
-            IReadOnlyList<ISettNodeInfo> nodeList = flow.SettNodeService.GetValidNodeListByBusi(flow.FlowId, flow.ConfigInfo.FlowKind, flow.BatchNo, '5');
+            IReadOnlyList<ISettNodeInfo> nodeList = flow.SettNodeService.GetValidNodeListByBusi(flow.FlowId, flow.ConfigInfo.FlowKind, flow.BatchNo, BusinessProp.Asset);
             StringBuilder sbTradeAcct = new StringBuilder();
             // 保留
             if (this._usePreserveAcctMode == true)
@@ -860,7 +860,7 @@ namespace JalviRel.Module.Pub.Sys
                 uft.Request.FlowKind = flow.ConfigInfo.FlowKind;
                 // Account type '4' returns bank accounts. Each row is stored under two keys:
                 // bank_account@bank_no in the first set and client_account@bank_no in the second.
-                uft.Request.AcctType = '4';
+                uft.Request.AcctType = AcctType.BANK_ACCT;
                 IESBMessage send = uft.GetSendESB(flow.T2Context);
                 send.GetTag(46).SetInt(nodeList[0].NodeId, 0);
                 uft.Execute(flow.T2Context, flow.PubInfo);
@@ -905,7 +905,7 @@ namespace JalviRel.Module.Pub.Sys
                 uft.Request.BatchNo = flow.BatchNo;
                 uft.Request.FlowId = flow.FlowId;
                 uft.Request.FlowKind = flow.ConfigInfo.FlowKind;
-                uft.Request.AcctType = '4';
+                uft.Request.AcctType = AcctType.BANK_ACCT;
                 IESBMessage send = uft.GetSendESB(flow.T2Context);
                 send.GetTag(46).SetInt(nodeList[0].NodeId, 0);
                 uft.Execute(flow.T2Context, flow.PubInfo);
@@ -1030,7 +1030,7 @@ namespace JalviRel.Module.Pub.Sys
         {
             // The list comes from the first node serving business 'd'. Type 'A' returns
             // prod_account and prodta_no.
-            IReadOnlyList<ISettNodeInfo> nodeList = flow.SettNodeService.GetValidNodeListByBusi(flow.FlowId, flow.ConfigInfo.FlowKind, flow.BatchNo, 'd');
+            IReadOnlyList<ISettNodeInfo> nodeList = flow.SettNodeService.GetValidNodeListByBusi(flow.FlowId, flow.ConfigInfo.FlowKind, flow.BatchNo, BusinessProp.Prod);
             StringBuilder sbTradeAcct = new StringBuilder();
             // 保留
             if (this._usePreserveAcctMode == true)
@@ -1042,7 +1042,7 @@ namespace JalviRel.Module.Pub.Sys
                 uft.Request.BatchNo = flow.BatchNo;
                 uft.Request.FlowId = flow.FlowId;
                 uft.Request.FlowKind = flow.ConfigInfo.FlowKind;
-                uft.Request.AcctType = 'A';
+                uft.Request.AcctType = AcctType.PROD_ACCT;
                 IESBMessage send = uft.GetSendESB(flow.T2Context);
                 send.GetTag(46).SetInt(nodeList[0].NodeId, 0);
                 uft.Execute(flow.T2Context, flow.PubInfo);
@@ -1078,7 +1078,7 @@ namespace JalviRel.Module.Pub.Sys
                 uft.Request.BatchNo = flow.BatchNo;
                 uft.Request.FlowId = flow.FlowId;
                 uft.Request.FlowKind = flow.ConfigInfo.FlowKind;
-                uft.Request.AcctType = 'A';
+                uft.Request.AcctType = AcctType.PROD_ACCT;
                 IESBMessage send = uft.GetSendESB(flow.T2Context);
                 send.GetTag(46).SetInt(nodeList[0].NodeId, 0);
                 uft.Execute(flow.T2Context, flow.PubInfo);
@@ -1166,7 +1166,7 @@ namespace JalviRel.Module.Pub.Sys
         {
             // The list comes from the first node serving business 'n'. Type 'C' returns option
             // stock accounts in the same stockAcct@exchType shape as stock accounts.
-            IReadOnlyList<ISettNodeInfo> nodeList = flow.SettNodeService.GetValidNodeListByBusi(flow.FlowId, flow.ConfigInfo.FlowKind, flow.BatchNo, 'n');
+            IReadOnlyList<ISettNodeInfo> nodeList = flow.SettNodeService.GetValidNodeListByBusi(flow.FlowId, flow.ConfigInfo.FlowKind, flow.BatchNo, BusinessProp.Opt);
             StringBuilder sbTradeAcct = new StringBuilder();
             // 保留
             if (this._usePreserveAcctMode == true)
@@ -1178,7 +1178,7 @@ namespace JalviRel.Module.Pub.Sys
                 uft.Request.BatchNo = flow.BatchNo;
                 uft.Request.FlowId = flow.FlowId;
                 uft.Request.FlowKind = flow.ConfigInfo.FlowKind;
-                uft.Request.AcctType = 'C';
+                uft.Request.AcctType = AcctType.OPT_SECUACCT;
                 IESBMessage send = uft.GetSendESB(flow.T2Context);
                 send.GetTag(46).SetInt(nodeList[0].NodeId, 0);
                 uft.Execute(flow.T2Context, flow.PubInfo);
@@ -1213,7 +1213,7 @@ namespace JalviRel.Module.Pub.Sys
                 uft.Request.BatchNo = flow.BatchNo;
                 uft.Request.FlowId = flow.FlowId;
                 uft.Request.FlowKind = flow.ConfigInfo.FlowKind;
-                uft.Request.AcctType = 'C';
+                uft.Request.AcctType = AcctType.OPT_SECUACCT;
                 IESBMessage send = uft.GetSendESB(flow.T2Context);
                 send.GetTag(46).SetInt(nodeList[0].NodeId, 0);
                 uft.Execute(flow.T2Context, flow.PubInfo);

@@ -98,7 +98,7 @@ namespace JalviRel.Module.Pub.Sys
             this.MainBranchNo = -1;
             this.MainBranchName = string.Empty;
             this.InitDate = 0;
-            this.Status = '0';
+            this.Status = SystemStatus.STOP;
             this.SystemName = string.Empty;
             this.SettDate = this.InitDate;
             this.SettSystemType = '0';
@@ -161,7 +161,7 @@ namespace JalviRel.Module.Pub.Sys
                     this.MainBranchNo = -1;
                     this.MainBranchName = string.Empty;
                     this.InitDate = 0;
-                    this.Status = '0';
+                    this.Status = SystemStatus.STOP;
                     this.SystemName = string.Empty;
                     this.CurrDate = 0;
                     this.CurrTime = 0;
