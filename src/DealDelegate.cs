@@ -8,7 +8,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 namespace JalviRel.Module.Pub.Sys
 {
     /// <summary>
-    /// 处理查询数据事件定义(obsolute)
+    /// 处理查询数据事件定义(obsolete)
     /// </summary>
     /// <param name="qryFunc"></param>
     [Obsolete("该方法已弃用")]
@@ -22,7 +22,7 @@ namespace JalviRel.Module.Pub.Sys
     public delegate T2FuncBase DealQueryDataDelegate_1n(T2FuncBase qryFunc, T2FunctionReplyEventArgs args);
 
     /// <summary>
-    /// 处理查询数据事件定义(obsolute)
+    /// 处理查询数据事件定义(obsolete)
     /// </summary>
     /// <param name="qryFunc"></param>
     [Obsolete("该方法已弃用")]
